@@ -65,7 +65,7 @@ namespace KeyManager.Tests
 
             Assert.Equal(Keys(), outKeys);
             Assert.Equal(Passwords(), outPasswords);
-            Assert.Equal(-1, Encoding.ASCII.GetString(block).IndexOf("h10h11"));
+            Assert.NotEqual(ContentDTExchange.PasswordFill("h1", 6), block.Skip(28).Take(6));
         }
 
         [Fact]
