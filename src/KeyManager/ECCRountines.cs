@@ -686,6 +686,10 @@ add_len = 0;
 }
 if (add_len > 0)
 {
+if ((ret = block_cipher_df(add_input, additional, add_len)) != 0)
+{
+return ret;
+}
 if ((ret = ctr_drbg_update_internal(ref ctx, add_input)) != 0)
 {
 return ret;

@@ -56,7 +56,7 @@ namespace KeyManager
             bool res = false;
             if (File.Exists(CertFileName))
                 using (FileStream fileStream = new FileStream(CertFileName, FileMode.Open, FileAccess.Read))
-                    res = PutCert(CertFileName, fileStream);
+                    res = PutCert(Path.GetFileName(CertFileName), fileStream);
             return res;
         }
 
@@ -79,7 +79,7 @@ namespace KeyManager
         {
             bool res = false;
             using (FileStream fs = new FileStream(CertFileName, FileMode.Create))
-                res = PGPStorage.GetCert(CertFileName, fs);
+                res = PGPStorage.GetCert(Path.GetFileName(CertFileName), fs);
             if (!res) File.Delete(CertFileName);
             return res;
         }

@@ -592,6 +592,7 @@ namespace KeyManager
             catch
             {
                 Array.Clear(dat_out, 0, dat_out.Length);
+                throw;
             }
 
             return true;

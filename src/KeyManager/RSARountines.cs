@@ -835,9 +835,9 @@ namespace KeyManager
             }
             catch
             {
-                // On any failure the whole output is cleared and true is still returned below, so
-                // the caller stops stepping and sees a zeroed result.
+                // On any failure the whole output is cleared and the error is passed on to the caller.
                 Array.Clear(yout, 0, yout.Length);
+                throw;
             }
             Result_block = true;
             return Result_block;

@@ -44,6 +44,13 @@ namespace KeyManager.Tests
             File.Delete(name);
 
             Assert.False(PGPStorage.PutCert(name));
+            string path = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllText(path, Text);
+            Assert.True(PGPStorage.PutCert(path));
+            File.Delete(path);
+            Assert.True(PGPStorage.GetCertToFile(path));
+            Assert.Equal(Text, File.ReadAllText(path));
+            File.Delete(path);
             Assert.False(PGPStorage.GetCertToFile("missing.asc"));
             Assert.False(File.Exists("missing.asc"));
         }
