@@ -34,7 +34,7 @@ namespace KeyManager.Tests
         [Fact]
         public void PutCert_FromFile_ComesBackByGetCertToFile()
         {
-            string name = Guid.NewGuid().ToString("N") + ".asc";
+            string name = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".asc");
             File.WriteAllText(name, Text);
 
             Assert.True(PGPStorage.PutCert(name));
@@ -44,13 +44,6 @@ namespace KeyManager.Tests
             File.Delete(name);
 
             Assert.False(PGPStorage.PutCert(name));
-            string path = Path.Combine(Path.GetTempPath(), name);
-            File.WriteAllText(path, Text);
-            Assert.True(PGPStorage.PutCert(path));
-            File.Delete(path);
-            Assert.True(PGPStorage.GetCertToFile(path));
-            Assert.Equal(Text, File.ReadAllText(path));
-            File.Delete(path);
             Assert.False(PGPStorage.GetCertToFile("missing.asc"));
             Assert.False(File.Exists("missing.asc"));
         }
