@@ -1,7 +1,7 @@
 /// <summary>
 /// Typed view of a source; its GetValue returns T where the untyped one returns object.
 /// </summary>
-internal interface ITypedValueSource<T> : IValueSource, IReleasable
+internal interface ITypedValueSource<T> : IValueSource, System.IDisposable
 {
     [System.Runtime.CompilerServices.SpecialName]
     T GetValue();
