@@ -6,7 +6,7 @@ using ZalraNexHASP;
 namespace KeyManager
 {
 	//-------------------------------------------------
-    internal interface IEnu_IEnumerableIIList_Wrapper<T> : System.Collections.IEnumerable
+    internal interface IEnumerable2<T> : System.Collections.IEnumerable
 	{ 
 		/// <summary>
 		/// Redeclared with new so foreach over the wrapper yields typed IEnumerator2&lt;T&gt; items
