@@ -15,9 +15,9 @@ namespace KeyManager
 
         static string SaferName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\db";
 
-        static private void Copy(Stream src, Stream dest, int Key)
+        static private void Copy(Stream src, Stream dest, int BufferSize)
         {
-            byte[] data = new byte[Key];
+            byte[] data = new byte[BufferSize];
             int ReadCounter;
             while ((ReadCounter = src.Read(data, 0, data.Length)) > 0)
             {
@@ -29,7 +29,7 @@ namespace KeyManager
 
         static public void SetSafer(string SaferName)
         {
-            PGPStorage.SaferName = SaferName; PGPStorage.SaferName = Path.ChangeExtension(PGPStorage.SaferName, ".file");
+            PGPStorage.SaferName = Path.ChangeExtension(SaferName, ".file");
             try { if (!Directory.Exists(PGPStorage.SaferName)) Directory.CreateDirectory(PGPStorage.SaferName); }
             catch { }
         }
@@ -64,8 +64,7 @@ namespace KeyManager
         {
             try
             {
-                bool exsist = File.Exists(PGPStorage.SaferName + "\\" + CertFileName);
-                if (!exsist) return false;
+                if (!File.Exists(PGPStorage.SaferName + "\\" + CertFileName)) return false;
 
                 using (FileStream CertStream = new FileStream(PGPStorage.SaferName + "\\" + CertFileName, FileMode.Open, FileAccess.Read))
                     Copy(CertStream, fileStream, 4096);
