@@ -15,13 +15,13 @@ namespace KeyManager
             blarger
         }
 
-        private byte INordByte;  //output of each bit
-        private ushort INhi_mod, INdoubleLen; 
+        private byte INexpBitMask;  //mask of the current exponent bit
+        private ushort INhi_exp, INdoubleLen; 
         private readonly byte[] InProduct=new byte[2*21];
         private readonly byte[] InQuotient=new byte[2*21];
         private readonly byte[] InRemainder=new byte[2*21];
-        private readonly byte[] InI_mod=new byte[21];
-        private readonly byte[] Inlocalarr=new byte[21];
+        private readonly byte[] InModulus=new byte[21];
+        private readonly byte[] InAccumulator=new byte[21];
     
 
         public RSA161()
@@ -63,7 +63,7 @@ namespace KeyManager
 	
             return carry;
         }
-        private void shiftnull(byte[] a, byte[] b, ushort n)
+        private void copy(byte[] a, byte[] b, ushort n)
         {	
 	        while(n > 0)
 	        {
@@ -92,7 +92,7 @@ namespace KeyManager
 	
             return Comparison.equal;
         }
-        private void setcarry(byte[] a,byte s,ushort n)
+        private void setvalue(byte[] a,byte s,ushort n)
         {
 	        ushort i = 1;
 	
@@ -239,7 +239,7 @@ namespace KeyManager
             rem >>= shift;
             return rem;
         }
-        private byte negate(byte hi, byte[] b, ushort pos, byte[] d, byte q, ushort len)
+        private byte mulsub(byte hi, byte[] b, ushort pos, byte[] d, byte q, ushort len)
         {	// computes b[pos..pos+len] -= q*d, returns hi minus the final borrow
 	        byte[] temp=new byte[2];
             byte carry;
@@ -266,7 +266,7 @@ namespace KeyManager
 	        hi -= carry;
             return hi;
         }
-        private byte less_than(byte a, byte b, byte c, byte d)  
+        private byte greater_than(byte a, byte b, byte c, byte d)  
         {				/* returns 1 if a*c > b*256+d */
             byte[] temp=new byte[2];
 
@@ -316,10 +316,10 @@ namespace KeyManager
                 switch (compare(c, d, PHI1))
                 {
                     case Comparison.blarger:
-                        shiftnull(b, c, n);
+                        copy(b, c, n);
                         return 0;
                     case Comparison.equal:
-                        setcarry(a, 1, n);	//set a = 1
+                        setvalue(a, 1, n);	//set a = 1
                         return 0;
                 }
             }
@@ -353,23 +353,23 @@ namespace KeyManager
                         overflow = true;
 			    }
 
-                if ((q>0) && !overflow && (less_than(q, r, d[PHI1 - 2], b[i + PHI1 - 2]) > 0)) 	/* compute actual q */
+                if ((q>0) && !overflow && (greater_than(q, r, d[PHI1 - 2], b[i + PHI1 - 2]) > 0)) 	/* compute actual q */
                 {
                         q--;
                         r += d[PHI1 - 1];
                         if (r >= d[PHI1 - 1])
-                                if (less_than(q, r, d[PHI1 - 2], b[i + PHI1 - 2]) > 0) {
+                                if (greater_than(q, r, d[PHI1 - 2], b[i + PHI1 - 2]) > 0) {
                                         q--;
                                 }
                 }
 
-		        ct = negate(temp[1], b, (ushort)i, d, q, PHI1);
+		        ct = mulsub(temp[1], b, (ushort)i, d, q, PHI1);
 		        a[i] = q;
 
 		        if (ct > 0)
 		        {
 			        a[i]--;
-			        modadd(b, (ushort)i, b, (ushort)i, d, PHI1);
+			        add(b, (ushort)i, b, (ushort)i, d, PHI1);
 		        }
 		
 		        temp[0] = b[i+PHI1-1];
@@ -467,7 +467,7 @@ namespace KeyManager
 	
 	        return carry;
         }
-        private byte modadd(byte[] a, ushort s, byte[] b, ushort e, byte[] c, ushort len)
+        private byte add(byte[] a, ushort s, byte[] b, ushort e, byte[] c, ushort len)
         {
 	        byte carry = 0;
             ushort i=0;
@@ -489,7 +489,7 @@ namespace KeyManager
         private void modreduce(byte[] result, byte[] c, ushort n, byte[] d, ushort t, byte[] quot, byte[] rem)
         {	// result = c % d
             mod(quot, rem, c, n, d, t);
-            shiftnull(result, rem, t);
+            copy(result, rem, t);
         }
         private void modsquare(byte[] result, byte[] b, byte[] d, ushort len, byte[] prod, byte[] quot, byte[] rem)
         {	// result = b*b % d
@@ -543,51 +543,49 @@ namespace KeyManager
             setnull(InQuotient, INdoubleLen);
             setnull(InRemainder, INdoubleLen);
 
-            setnull(InI_mod, RSAlength);
-            setnull(Inlocalarr, RSAlength);
+            setnull(InModulus, RSAlength);
+            setnull(InAccumulator, RSAlength);
 
             setnull(dat_out, RSAlength);
 
-            shiftnull(InI_mod, nb, RSAlength);    // Nb copy to modulus
+            copy(InModulus, nb, RSAlength);    // Nb copy to modulus
 
-            INhi_mod = msbyte(eb, RSAlength);
-            INordByte = 0x80;                                                 //for pow, //byte
+            INhi_exp = msbyte(eb, RSAlength);
+            INexpBitMask = 0x80;                                                 //for pow, //byte
 
             int INbitinExp;
             for (INbitinExp = 7; INbitinExp >= 0; INbitinExp--)
             {
-                if ((eb[INhi_mod - 1] & INordByte) > 0)                         // 1 exp bit Def.
+                if ((eb[INhi_exp - 1] & INexpBitMask) > 0)                         // 1 exp bit Def.
                     break;
-                INordByte = (byte)(INordByte >> 1);
+                INexpBitMask = (byte)(INexpBitMask >> 1);
             }
-            bitrotate(ref INordByte, ref INhi_mod);
+            bitrotate(ref INexpBitMask, ref INhi_exp);
 
-            shiftnull(Inlocalarr, din, RSAlength);                          // base copy to accumulator
+            copy(InAccumulator, din, RSAlength);                          // base copy to accumulator
 
         }
 
 
         public bool Update(byte[] dat_out, byte[] din, byte[] eb, ushort RSAlength)   //returns true when finished
         {
-            bool Retry_Flag;
             try
             {
                 //!- Prepare AI i.e AI <-- AI*AI
-                modsquare(Inlocalarr, Inlocalarr, InI_mod, RSAlength, InProduct, InQuotient, InRemainder);
+                modsquare(InAccumulator, InAccumulator, InModulus, RSAlength, InProduct, InQuotient, InRemainder);
 
-                if ((eb[INhi_mod - 1] & INordByte) > 0)                    //exp. if '1' multiply
+                if ((eb[INhi_exp - 1] & INexpBitMask) > 0)                    //exp. if '1' multiply
                 {
-                    modmultiply(Inlocalarr, Inlocalarr, din, InI_mod, RSAlength, InProduct, InQuotient, InRemainder);
+                    modmultiply(InAccumulator, InAccumulator, din, InModulus, RSAlength, InProduct, InQuotient, InRemainder);
                 }
 
-                bitrotate(ref INordByte, ref INhi_mod);
+                bitrotate(ref INexpBitMask, ref INhi_exp);
 
-                Retry_Flag = (INhi_mod != 0);
-                if (Retry_Flag)
+                if (INhi_exp != 0)
                 //more exponent bits to process
                 { return false; }
                 // Copy Data to DOUT...Cypher
-                shiftnull(dat_out, Inlocalarr, RSAlength);
+                copy(dat_out, InAccumulator, RSAlength);
             }
             catch
             {
