@@ -43,8 +43,7 @@ namespace KeyManager
         {
             // After the lowest bit (mask 1), the mask wraps to 0x80 and the next lower digit is
             // used.
-            bool a = bitMask == 1;
-            if (a)
+            if (bitMask == 1)
             {
                 bitMask = 128;
                 digitIndex--;
@@ -84,8 +83,7 @@ namespace KeyManager
             ret /= divisor;
 
             quotient = (byte)ret;
-            byte val = (byte)(ret >> 8);
-            return val;
+            return (byte)(ret >> 8);
         }
 
         // Copies the contents of one array into another.
@@ -292,7 +290,7 @@ namespace KeyManager
         // Returns the bits shifted off the MS end.
         private byte ShiftLeft(byte[] dest, byte[] source, ushort bits, ushort length)
         {
-            ushort idx, shiftright;
+            ushort idx, bitShift;
             byte bits_shifted_off;
             if (bits >= 8)
             {
@@ -305,25 +303,25 @@ namespace KeyManager
                     else
                         dest[idx] = 0;
                 }
-                shiftright = (ushort)(bits % 8);
-                bits_shifted_off = (byte)(source[length - eight_bit_shift] << shiftright);
-                if (shiftright > 0)
-                    bits_shifted_off |= ShiftLeft(dest, dest, shiftright, length);
+                bitShift = (ushort)(bits % 8);
+                bits_shifted_off = (byte)(source[length - eight_bit_shift] << bitShift);
+                if (bitShift > 0)
+                    bits_shifted_off |= ShiftLeft(dest, dest, bitShift, length);
             }
             else
             {
-                shiftright = bits;
-                // The mask keeps the top shiftright bits, e.g. 0xE0 for a shift of 3. These bits
+                bitShift = bits;
+                // The mask keeps the top bitShift bits, e.g. 0xE0 for a shift of 3. These bits
                 // move into the next higher digit.
-                byte mask = (byte)(~0xff >> shiftright);
-                ushort olowers = (ushort)(8 - shiftright);
+                byte mask = (byte)(~0xff >> bitShift);
+                ushort carryShift = (ushort)(8 - bitShift);
                 bits_shifted_off = 0;
                 for (idx = 0; idx < length; idx++)
                 {
-                    byte hash;
-                    hash = (byte)((source[idx] & mask) >> olowers);
-                    dest[idx] = (byte)(source[idx] << shiftright | bits_shifted_off);
-                    bits_shifted_off = hash;
+                    byte shiftedOff;
+                    shiftedOff = (byte)((source[idx] & mask) >> carryShift);
+                    dest[idx] = (byte)(source[idx] << bitShift | bits_shifted_off);
+                    bits_shifted_off = shiftedOff;
                 }
             }
             return bits_shifted_off;
@@ -338,7 +336,7 @@ namespace KeyManager
         // Returns the bits shifted off the LS end.
         private byte ShiftRight(byte[] dest, byte[] source, ushort bits, ushort length)
         {
-            ushort idx, shiftleft;
+            ushort idx, bitShift;
             byte bits_shifted_off;
             if (bits >= 8)
             {
@@ -350,27 +348,27 @@ namespace KeyManager
                     else
                         dest[idx] = 0;
                 }
-                shiftleft = (ushort)(bits % 8);
-                bits_shifted_off = (byte)(source[eight_bit_shift - 1] >> shiftleft);
-                if (shiftleft > 0)
-                    bits_shifted_off |= ShiftRight(dest, dest, shiftleft, length);
+                bitShift = (ushort)(bits % 8);
+                bits_shifted_off = (byte)(source[eight_bit_shift - 1] >> bitShift);
+                if (bitShift > 0)
+                    bits_shifted_off |= ShiftRight(dest, dest, bitShift, length);
             }
             else
             {
-                shiftleft = bits;
-                // The mask keeps the low shiftleft bits, e.g. 0x07 for a shift of 3. These bits
+                bitShift = bits;
+                // The mask keeps the low bitShift bits, e.g. 0x07 for a shift of 3. These bits
                 // move into the top of the next lower digit.
-                byte mask = (byte)~(0xff << shiftleft);
-                ushort olowers = (ushort)(8 - shiftleft);
+                byte mask = (byte)~(0xff << bitShift);
+                ushort carryShift = (ushort)(8 - bitShift);
                 bits_shifted_off = 0;
                 // The loop runs from the top digit down, so bits dropped from a digit feed the
                 // digit below it.
                 for (idx = length; idx-- > 0; )
                 {
-                    byte hash;
-                    hash = (byte)((source[idx] & mask) << olowers);
-                    dest[idx] = (byte)(source[idx] >> shiftleft | bits_shifted_off);
-                    bits_shifted_off = hash;
+                    byte shiftedOff;
+                    shiftedOff = (byte)((source[idx] & mask) << carryShift);
+                    dest[idx] = (byte)(source[idx] >> bitShift | bits_shifted_off);
+                    bits_shifted_off = shiftedOff;
                 }
             }
             return bits_shifted_off;
@@ -392,7 +390,7 @@ namespace KeyManager
                                byte[] op2,
                                ushort length)
         {
-            byte borrow = 0;
+            byte carry = 0;
             ushort idx;
 
             /* Perform multi-precision addition. */
@@ -400,19 +398,19 @@ namespace KeyManager
             {
                 // The carry into each digit is at most 1, and the final carry is returned, not
                 // stored.
-                result[resultOffset + idx] = (byte)(op1[op1Offset + idx] + borrow);
-                if (result[resultOffset + idx] < borrow)
-                    borrow = 1;
+                result[resultOffset + idx] = (byte)(op1[op1Offset + idx] + carry);
+                if (result[resultOffset + idx] < carry)
+                    carry = 1;
                 else
-                    borrow = 0;
+                    carry = 0;
 
                 result[resultOffset + idx] += op2[idx];
                 if (result[resultOffset + idx] < op2[idx])
                 {
-                    borrow++;
+                    carry++;
                 }
             }
-            return borrow;
+            return carry;
         }
 
         // Divides an array by a single digit.
@@ -430,7 +428,7 @@ namespace KeyManager
 
         {
             ushort idx, shift;
-            byte high, hash;
+            byte high;
             byte[] temp = new byte[2];
 
             // A zero length or a zero divisor returns a remainder of 0 and leaves the quotient
@@ -454,8 +452,7 @@ namespace KeyManager
             divisor <<= shift;
 
             // Shift the dividend left by the same amount
-            hash = ShiftLeft(quotient, dividend, shift, length);
-            high = hash;
+            high = ShiftLeft(quotient, dividend, shift, length);
             for (idx = length; idx-- > 0; )
             {
                 temp[1] = high;
@@ -546,9 +543,9 @@ namespace KeyManager
         {
             ushort ndigitsXAct, ndigitsYAct, ndigitsDif;
             short idxCalc;
-            byte digit_op1U, digit_op1LM1;
+            byte remainderDigit, quotientDigit;
             byte[] temp = { 0, 0 };
-            bool forceok;
+            bool tooLarge;
             ResultCompare comparison;
 
             // Clear the outputs
@@ -603,15 +600,15 @@ namespace KeyManager
             }
             // The divisor is shifted in place here and shifted back at the end of the method, so
             // the caller's modulus is altered only during the call.
-            digit_op1U = ShiftLeft(divisor, divisor, tracking, ndigitsYAct);	// Shift divisor left by tracking
+            ShiftLeft(divisor, divisor, tracking, ndigitsYAct);	// Shift divisor left by tracking
             // The bits shifted off the top of the dividend become the extra top digit of the
             // normalized dividend, kept in temp[0].
-            digit_op1U = ShiftLeft(remainder, dividend, tracking, (ushort)(ndigitsYAct + ndigitsDif));
+            remainderDigit = ShiftLeft(remainder, dividend, tracking, (ushort)(ndigitsYAct + ndigitsDif));
             byte[] normalizedNum = remainder;
 
-            temp[0] = digit_op1U;
-            digit_op1U = 0;
-            digit_op1LM1 = 0;
+            temp[0] = remainderDigit;
+            remainderDigit = 0;
+            quotientDigit = 0;
             for (idxCalc = (short)ndigitsDif; idxCalc >= 0; idxCalc--)
             {
                 byte carry;
@@ -621,34 +618,34 @@ namespace KeyManager
                 // The quotient digit is estimated from the top two remainder digits divided by the
                 // top divisor digit. Because the divisor is normalized, the estimate is at most
                 // two above the true digit.
-                carry = DivideDigit(ref digit_op1LM1, ref digit_op1U, temp, divisor[ndigitsYAct - 1]);
+                carry = DivideDigit(ref quotientDigit, ref remainderDigit, temp, divisor[ndigitsYAct - 1]);
                 // An estimate wider than one digit is clamped to 0xff, and the partial remainder
                 // is recomputed for that value.
                 if (carry > 0)
                 {
-                    digit_op1LM1 = 0xff;
-                    digit_op1U = normalizedNum[idxCalc + ndigitsYAct - 1];
-                    digit_op1U += divisor[ndigitsYAct - 1];
-                    if (digit_op1U < divisor[ndigitsYAct - 1])	// Digit overflow
+                    quotientDigit = 0xff;
+                    remainderDigit = normalizedNum[idxCalc + ndigitsYAct - 1];
+                    remainderDigit += divisor[ndigitsYAct - 1];
+                    if (remainderDigit < divisor[ndigitsYAct - 1])	// Digit overflow
                         carry_generated = true;
                 }
                 // This tests the estimate against the second divisor digit and lowers it up to
                 // twice, as long as the remainder digit has not overflowed.
-                if (digit_op1LM1 > 0 && !carry_generated && EstimateTooLarge(digit_op1LM1, digit_op1U, divisor[ndigitsYAct - 2], normalizedNum[idxCalc + ndigitsYAct - 2]) > 0)
+                if (quotientDigit > 0 && !carry_generated && EstimateTooLarge(quotientDigit, remainderDigit, divisor[ndigitsYAct - 2], normalizedNum[idxCalc + ndigitsYAct - 2]) > 0)
                 {
-                    digit_op1LM1--;
-                    digit_op1U += divisor[ndigitsYAct - 1];
-                    if (digit_op1U >= divisor[ndigitsYAct - 1])	// No overflow, check the estimate again
+                    quotientDigit--;
+                    remainderDigit += divisor[ndigitsYAct - 1];
+                    if (remainderDigit >= divisor[ndigitsYAct - 1])	// No overflow, check the estimate again
                     {
-                        if (EstimateTooLarge(digit_op1LM1, digit_op1U, divisor[ndigitsYAct - 2], normalizedNum[idxCalc + ndigitsYAct - 2]) > 0)
-                            digit_op1LM1--;
+                        if (EstimateTooLarge(quotientDigit, remainderDigit, divisor[ndigitsYAct - 2], normalizedNum[idxCalc + ndigitsYAct - 2]) > 0)
+                            quotientDigit--;
                     }
                 }
                 // A nonzero top digit after the subtraction means the estimate was still one too
                 // large. Decrementing it and adding the divisor back corrects that.
-                forceok = (MultiplySubtract(temp[1], normalizedNum, (ushort)idxCalc, divisor, digit_op1LM1, ndigitsYAct) > 0);
-                quotient[idxCalc] = digit_op1LM1;
-                if (forceok)
+                tooLarge = (MultiplySubtract(temp[1], normalizedNum, (ushort)idxCalc, divisor, quotientDigit, ndigitsYAct) > 0);
+                quotient[idxCalc] = quotientDigit;
+                if (tooLarge)
                 {
                     quotient[idxCalc]--;
                     AddArrays(normalizedNum, (ushort)idxCalc, normalizedNum, (ushort)idxCalc, divisor, ndigitsYAct);
@@ -808,29 +805,21 @@ namespace KeyManager
         //
         public bool Update(byte[] yout, byte[] x, byte[] e, ushort ndigits)
         {
-            bool Result_block;
             try
             {
-                for (; ; )
-                {
-                    ModSquare(accumulator, accumulator,
-                              modulusBuffer, ndigits, productBuffer, quotientBuffer, remainderBuffer);
+                ModSquare(accumulator, accumulator,
+                          modulusBuffer, ndigits, productBuffer, quotientBuffer, remainderBuffer);
 
-                    // This is left-to-right binary exponentiation: every bit squares, and only a
-                    // set bit also multiplies by x.
-                    if ((e[exponentDigitIndex - 1] & exponentBitMask) > 0)
-                        ModMultiply(accumulator, accumulator, x, modulusBuffer, ndigits,
-                                    productBuffer, quotientBuffer, remainderBuffer);
-                    break;
-                }
+                // This is left-to-right binary exponentiation: every bit squares, and only a
+                // set bit also multiplies by x.
+                if ((e[exponentDigitIndex - 1] & exponentBitMask) > 0)
+                    ModMultiply(accumulator, accumulator, x, modulusBuffer, ndigits,
+                                productBuffer, quotientBuffer, remainderBuffer);
                 NextExponentBit(ref exponentBitMask, ref exponentDigitIndex);
                 // A nonzero index means exponent bits remain, so the caller must call Update
                 // again. The result is copied out only after the lowest bit.
                 if (exponentDigitIndex != 0)
-                {
-                    Result_block = false;
-                    return Result_block;
-                }
+                    return false;
                 CopyArray(yout, accumulator, ndigits);
             }
             catch
@@ -839,8 +828,7 @@ namespace KeyManager
                 Array.Clear(yout, 0, yout.Length);
                 throw;
             }
-            Result_block = true;
-            return Result_block;
+            return true;
         }
     }
 }
