@@ -30,46 +30,38 @@ b[ i + 3 ] = (byte)( n );
 
 public uint SHR(uint x, byte n)
 {
-uint rtn = (x & 0xFFFFFFFF) >> n;
-return rtn;
+return (x & 0xFFFFFFFF) >> n;
 }
 public uint ROTR(uint x, byte n)
 {
 // n must be 1..31. C# masks the shift count to five bits, so n = 0 returns x.
-uint rtn = SHR(x, n) | (x << (32 - n));
-return rtn;
+return SHR(x, n) | (x << (32 - n));
 }
 public uint S0(uint x)
 {
-uint rtn = ROTR(x, 7) ^ ROTR(x, 18) ^ SHR(x, 3);
-return rtn;
+return ROTR(x, 7) ^ ROTR(x, 18) ^ SHR(x, 3);
 }
 public uint S1(uint x)
 {
-uint rtn = ROTR(x, 17) ^ ROTR(x, 19) ^ SHR(x, 10);
-return rtn;
+return ROTR(x, 17) ^ ROTR(x, 19) ^ SHR(x, 10);
 }
 public uint S2(uint x)
 {
-uint rtn = ROTR(x, 2) ^ ROTR(x, 13) ^ ROTR(x, 22);
-return rtn;
+return ROTR(x, 2) ^ ROTR(x, 13) ^ ROTR(x, 22);
 }
 public uint S3(uint x)
 {
-uint rtn = ROTR(x, 6) ^ ROTR(x, 11) ^ ROTR(x, 25);
-return rtn;
+return ROTR(x, 6) ^ ROTR(x, 11) ^ ROTR(x, 25);
 }
 public uint F0(uint x, uint y, uint z)
 {
 // Per-bit majority of x, y and z.
-uint rtn = ((x & y) | (z & (x | y)));
-return rtn;
+return ((x & y) | (z & (x | y)));
 }
 public uint F1(uint x, uint y, uint z)
 {
 // Takes y where x is 1 and z where x is 0.
-uint rtn = (z ^ (x & (y ^ z)));
-return rtn;
+return (z ^ (x & (y ^ z)));
 }
 /// <summary>
 /// One SHA-256 round: d gains temp1 and h becomes the new first word. The caller rotates the roles
@@ -78,62 +70,50 @@ return rtn;
 public void P(uint a, uint b, uint c, ref uint d, uint e, uint f, uint g, ref uint h, uint
         x, uint K)
 {
-uint temp1 = 0;
-uint temp2 = 0;
-temp1 = h + S3(e) + F1(e, f, g) + K + x;
-temp2 = S2(a) + F0(a, b, c);
+uint temp1 = h + S3(e) + F1(e, f, g) + K + x;
+uint temp2 = S2(a) + F0(a, b, c);
 d += temp1;
 h = temp1 + temp2;
 }
 
 public ulong SHR_64(ulong x, byte n)
 {
-ulong rtn = x >> n;
-return rtn;
+return x >> n;
 }
 public ulong ROTR_64(ulong x, byte n)
 {
 // The same bound applies here with 1..63.
-ulong rtn = SHR_64(x, n) | (x << (64 - n));
-return rtn;
+return SHR_64(x, n) | (x << (64 - n));
 }
 public ulong S0_64(ulong x)
 {
-ulong rtn = ROTR_64(x, 1) ^ ROTR_64(x, 8) ^ SHR_64(x, 7);
-return rtn;
+return ROTR_64(x, 1) ^ ROTR_64(x, 8) ^ SHR_64(x, 7);
 }
 public ulong S1_64(ulong x)
 {
-ulong rtn = ROTR_64(x, 19) ^ ROTR_64(x, 61) ^ SHR_64(x, 6);
-return rtn;
+return ROTR_64(x, 19) ^ ROTR_64(x, 61) ^ SHR_64(x, 6);
 }
 public ulong S2_64(ulong x)
 {
-ulong rtn = ROTR_64(x, 28) ^ ROTR_64(x, 34) ^ ROTR_64(x, 39);
-return rtn;
+return ROTR_64(x, 28) ^ ROTR_64(x, 34) ^ ROTR_64(x, 39);
 }
 public ulong S3_64(ulong x)
 {
-ulong rtn = ROTR_64(x, 14) ^ ROTR_64(x, 18) ^ ROTR_64(x, 41);
-return rtn;
+return ROTR_64(x, 14) ^ ROTR_64(x, 18) ^ ROTR_64(x, 41);
 }
 public ulong F0_64(ulong x, ulong y, ulong z)
 {
-ulong rtn = ((x & y) | (z & (x | y)));
-return rtn;
+return ((x & y) | (z & (x | y)));
 }
 public ulong F1_64(ulong x, ulong y, ulong z)
 {
-ulong rtn = (z ^ (x & (y ^ z)));
-return rtn;
+return (z ^ (x & (y ^ z)));
 }
 public void P_64(ulong a, ulong b, ulong c, ref ulong d, ulong e, ulong f, ulong g, ref ulong
         h, ulong x, ulong K)
 {
-ulong temp1 = (ulong)0;
-ulong temp2 = (ulong)0;
-temp1 = h + S3_64(e) + F1_64(e, f, g) + K + x;
-temp2 = S2_64(a) + F0_64(a, b, c);
+ulong temp1 = h + S3_64(e) + F1_64(e, f, g) + K + x;
+ulong temp2 = S2_64(a) + F0_64(a, b, c);
 d += temp1;
 h = temp1 + temp2;
 }
@@ -144,8 +124,7 @@ h = temp1 + temp2;
 public uint R(ref uint[] W, int t)
 {
 W[t] = S1(W[t - 2]) + W[t - 7] + S0(W[t - 15]) + W[t - 16];
-uint rtn = W[t];
-return rtn;
+return W[t];
 }
 
 public void MBEDTLS_ASN1_CHK_ADD(ref int len, int f)
@@ -357,7 +336,7 @@ N.p[i++] = cc;
 // Limbs 8 and up are overwritten only after limb 7 has read them, so this order must stay.
 cc = (uint)(carry > 0 ? carry : 0);
 N.p[i] = cc;
-cc = (uint)(0);
+cc = 0;
 while ((++i) < N.n)
 {
 N.p[i] = cc;
@@ -373,23 +352,20 @@ fix_negative(ref N, carry, ref C, bits);
 public int mbedtls_padlock_has_support(int feature)
 {
 int MBEDTLS_HAVE_X86 = -1;
-int padlocks;
 int MBEDTLS_PADLOCK_RNG = 0;
 // Every path returns 0, because the local starts at -1 and is set to zero before masking.
 if (MBEDTLS_HAVE_X86 == -1)
 {
 MBEDTLS_HAVE_X86 = MBEDTLS_PADLOCK_RNG;
 }
-padlocks = MBEDTLS_HAVE_X86 & feature;
-return padlocks;
+return MBEDTLS_HAVE_X86 & feature;
 }
 
 public int mbedtls_aes_setkey_enc(ref mbedtls_aes_context ctx, byte[] key, uint keybits)
 {
 int RK;
 uint i;
-int ret = 0;
-uint[] RK_= new uint[0];
+uint[] RK_;
 int n;
 switch (keybits)
 {
@@ -404,24 +380,23 @@ ctx.nr = 14;
 break;
 // Unknown sizes return before ctx.rk is touched.
 default:
-ret = MBEDTLS_ERR_AES_INVALID_KEY_LENGTH;
-return ret;
+return MBEDTLS_ERR_AES_INVALID_KEY_LENGTH;
 }
 // The tables are built once; the flag is set only after they are complete.
-if (dje_zMQS7UJPWQEPNVFLAZ8QZZ_ejd == 0)
+if (aes_init_done == 0)
 {
 
 aes_gen_tables();
 
 
-dje_zMQS7UJPWQEPNVFLAZ8QZZ_ejd = 1;
+aes_init_done = 1;
 
 }
-if (dje_z5JSJXFXHY6WV3BTGWMQBY6JL2GUQ_ejd == -1)
+if (aes_padlock_ace == -1)
 {
-dje_z5JSJXFXHY6WV3BTGWMQBY6JL2GUQ_ejd = mbedtls_padlock_has_support(MBEDTLS_PADLOCK_ACE);
+aes_padlock_ace = mbedtls_padlock_has_support(MBEDTLS_PADLOCK_ACE);
 }
-if (dje_z5JSJXFXHY6WV3BTGWMQBY6JL2GUQ_ejd != 0)
+if (aes_padlock_ace != 0)
 {
 throw new Exception();
 }
@@ -441,13 +416,13 @@ switch (n)
 case 10:
 for (i = 0; i < 10; i++, RK += 4)
 {
-// Each byte of the previous group's last word is looked up in dje_zTEHUFYNF_ejd and shifted down
-// one byte position. The result is XORed with entry i of dje_zGQJB6ZQDW42AWVQ_ejd.
-RK_[RK + 4] = RK_[RK] ^ dje_zGQJB6ZQDW42AWVQ_ejd[i] ^
-                    dje_zTEHUFYNF_ejd[(((RK_[ RK + 3 ] >> 8) & 0xFF))] ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 3 ] >> 16) & 0xFF))]) << 8) ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 3 ] >> 24) & 0xFF))]) << 16) ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 3 ]) & 0xFF))]) << 24);
+// Each byte of the previous group's last word is looked up in FSb and shifted down
+// one byte position. The result is XORed with entry i of RCON.
+RK_[RK + 4] = RK_[RK] ^ RCON[i] ^
+                    FSb[(((RK_[ RK + 3 ] >> 8) & 0xFF))] ^
+                    ((uint)(FSb[(((RK_[ RK + 3 ] >> 16) & 0xFF))]) << 8) ^
+                    ((uint)(FSb[(((RK_[ RK + 3 ] >> 24) & 0xFF))]) << 16) ^
+                    ((uint)(FSb[(((RK_[ RK + 3 ]) & 0xFF))]) << 24);
 RK_[RK + 5] = RK_[RK + 1] ^ RK_[RK + 4];
 RK_[RK + 6] = RK_[RK + 2] ^ RK_[RK + 5];
 RK_[RK + 7] = RK_[RK + 3] ^ RK_[RK + 6];
@@ -456,11 +431,11 @@ break;
 case 12:
 for (i = 0; i < 8; i++, RK += 6)
 {
-RK_[RK + 6] = RK_[RK] ^ dje_zGQJB6ZQDW42AWVQ_ejd[i] ^
-                    dje_zTEHUFYNF_ejd[(((RK_[ RK + 5 ] >> 8) & 0xFF))] ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 5 ] >> 16) & 0xFF))]) << 8) ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 5 ] >> 24) & 0xFF))]) << 16) ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 5 ]) & 0xFF))]) << 24);
+RK_[RK + 6] = RK_[RK] ^ RCON[i] ^
+                    FSb[(((RK_[ RK + 5 ] >> 8) & 0xFF))] ^
+                    ((uint)(FSb[(((RK_[ RK + 5 ] >> 16) & 0xFF))]) << 8) ^
+                    ((uint)(FSb[(((RK_[ RK + 5 ] >> 24) & 0xFF))]) << 16) ^
+                    ((uint)(FSb[(((RK_[ RK + 5 ]) & 0xFF))]) << 24);
 RK_[RK + 7] = RK_[RK + 1] ^ RK_[RK + 6];
 RK_[RK + 8] = RK_[RK + 2] ^ RK_[RK + 7];
 RK_[RK + 9] = RK_[RK + 3] ^ RK_[RK + 8];
@@ -471,27 +446,26 @@ break;
 case 14:
 for (i = 0; i < 7; i++, RK += 8)
 {
-RK_[RK + 8] = RK_[RK] ^ dje_zGQJB6ZQDW42AWVQ_ejd[i] ^
-                    dje_zTEHUFYNF_ejd[(((RK_[ RK + 7 ] >> 8) & 0xFF))] ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 7 ] >> 16) & 0xFF))]) << 8) ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 7 ] >> 24) & 0xFF))]) << 16) ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 7 ]) & 0xFF))]) << 24);
+RK_[RK + 8] = RK_[RK] ^ RCON[i] ^
+                    FSb[(((RK_[ RK + 7 ] >> 8) & 0xFF))] ^
+                    ((uint)(FSb[(((RK_[ RK + 7 ] >> 16) & 0xFF))]) << 8) ^
+                    ((uint)(FSb[(((RK_[ RK + 7 ] >> 24) & 0xFF))]) << 16) ^
+                    ((uint)(FSb[(((RK_[ RK + 7 ]) & 0xFF))]) << 24);
 RK_[RK + 9] = RK_[RK + 1] ^ RK_[RK + 8];
 RK_[RK + 10] = RK_[RK + 2] ^ RK_[RK + 9];
 RK_[RK + 11] = RK_[RK + 3] ^ RK_[RK + 10];
 // 256-bit keys add this middle word, which uses the same lookup without rotation or round entry.
-RK_[RK + 12] = RK_[RK + 4] ^ dje_zTEHUFYNF_ejd[(((RK_[ RK + 11 ]) & 0xFF))] ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 11 ] >> 8) & 0xFF))]) << 8) ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 11 ] >> 16) & 0xFF))]) << 16) ^
-                    ((uint)(dje_zTEHUFYNF_ejd[(((RK_[ RK + 11 ] >> 24) & 0xFF))]) << 24);
+RK_[RK + 12] = RK_[RK + 4] ^ FSb[(((RK_[ RK + 11 ]) & 0xFF))] ^
+                    ((uint)(FSb[(((RK_[ RK + 11 ] >> 8) & 0xFF))]) << 8) ^
+                    ((uint)(FSb[(((RK_[ RK + 11 ] >> 16) & 0xFF))]) << 16) ^
+                    ((uint)(FSb[(((RK_[ RK + 11 ] >> 24) & 0xFF))]) << 24);
 RK_[RK + 13] = RK_[RK + 5] ^ RK_[RK + 12];
 RK_[RK + 14] = RK_[RK + 6] ^ RK_[RK + 13];
 RK_[RK + 15] = RK_[RK + 7] ^ RK_[RK + 14];
 }
 break;
 }
-ret = 0;
-return ret;
+return 0;
 }
 
 public int ctr_drbg_update_internal(ref mbedtls_ctr_drbg_context ctx, byte[] data)
@@ -530,7 +504,7 @@ if ((ret = mbedtls_aes_setkey_enc(ref ctx.aes_ctx, tmp, (uint)MBEDTLS_CTR_DRBG_K
 return ret;
 }
 
-System.Array.Copy(tmp, (int)MBEDTLS_CTR_DRBG_KEYSIZE, (Array)ctx.counter, 0, (int)MBEDTLS_CTR_DRBG_BLOCKSIZE);
+System.Array.Copy(tmp, (int)MBEDTLS_CTR_DRBG_KEYSIZE, ctx.counter, 0, (int)MBEDTLS_CTR_DRBG_BLOCKSIZE);
 return ret;
 }
 
@@ -624,7 +598,6 @@ public int mbedtls_ctr_drbg_reseed(ref mbedtls_ctr_drbg_context ctx, byte[] addi
 {
 int seedlen = 0;
 byte[] seed = new byte[MBEDTLS_CTR_DRBG_MAX_SEED_INPUT];
-seedlen = 0;
 int ret = 0;
 // Written as a subtraction so that entropy_len + len cannot overflow.
 if (ctx.entropy_len > MBEDTLS_CTR_DRBG_MAX_SEED_INPUT ||
@@ -665,7 +638,6 @@ int i, use_len;
 int bytes_written = 0;
 byte[] add_input = new byte[MBEDTLS_CTR_DRBG_SEEDLEN];
 byte[] temp = new byte[MBEDTLS_CTR_DRBG_BLOCKSIZE];
-byte b;
 if (output_len > MBEDTLS_CTR_DRBG_MAX_REQUEST)
 {
 return MBEDTLS_ERR_CTR_DRBG_REQUEST_TOO_BIG;
@@ -700,7 +672,7 @@ while (output_len > 0)
 
 for (i = MBEDTLS_CTR_DRBG_BLOCKSIZE; i > 0; i--)
 {
-if ((b = ++ctx.counter[i - 1]) != 0)
+if (++ctx.counter[i - 1] != 0)
 {
 break;
 }
@@ -725,8 +697,7 @@ return ret;
 
 public int mbedtls_ctr_drbg_random(object p_rng, ref byte[] output, int output_len)
 {
-int ret = mbedtls_ctr_drbg_random_with_add(p_rng, ref output, output_len, null, 0);
-return ret;
+return mbedtls_ctr_drbg_random_with_add(p_rng, ref output, output_len, null, 0);
 }
 
 public void mbedtls_mpi_free(ref mbedtls_mpi r)
