@@ -147,18 +147,8 @@ namespace KeyManager
 	            for(j=(ushort)(i+1); j < len ; j++)
 	            { 
 			        multiply(hinto,b[j],b[i]);
-			        int a1;
-                    if ((hinto[0]& 0x80)==0)
-				        a1 = 0;
-			        else 
-				        a1=1;
-			        byte carry2=(byte)a1;
-			
-                    if ((hinto[1]& 0x80)==0)
-				        a1 = 0;
-			        else
-				        a1=1;
-			        carry1=(byte)a1;
+			        byte carry2=(byte)((hinto[0]& 0x80)==0 ? 0 : 1);
+			        carry1=(byte)((hinto[1]& 0x80)==0 ? 0 : 1);
 
 			        hinto[0]<<=1;
 			        hinto[1]<<=1;

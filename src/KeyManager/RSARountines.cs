@@ -224,17 +224,8 @@ namespace KeyManager
                 for (; jdx < length; jdx++)
                 {
                     MultiplyDigit(lsDgtRes, operand[jdx], operand[idx]);
-                    int tmp;
-                    if ((lsDgtRes[0] & 0x80) == 0)
-                        tmp = 0;
-                    else
-                        tmp = 1;
-                    byte overflow1 = (byte)tmp;
-                    if ((lsDgtRes[1] & 0x80) == 0)
-                        tmp = 0;
-                    else
-                        tmp = 1;
-                    byte overflow2 = (byte)tmp;
+                    byte overflow1 = (byte)((lsDgtRes[0] & 0x80) == 0 ? 0 : 1);
+                    byte overflow2 = (byte)((lsDgtRes[1] & 0x80) == 0 ? 0 : 1);
                     // Each cross product a[i]*a[j] with i < j appears twice in the square. It is
                     // doubled by shifting, and overflow2 keeps the bit shifted out of the top. For
                     // digits a, b the result is a^2 + 2ab*256 + b^2*65536.
